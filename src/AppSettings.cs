@@ -178,7 +178,7 @@ public class AppSettings
     public string FallbackEncoding { get; set; } = TextEncodings.Ansi.Name;
 
     [Category("Files"), DisplayName("Default line ending for new files")]
-    public LineEnding DefaultLineEnding { get; set; } = LineEnding.CrLf;
+    public LineEnding DefaultLineEnding { get; set; } = LineEnding.CRLF;
 
     [Category("Files"), DisplayName("Trim trailing whitespace on save")]
     public bool TrimOnSave { get; set; }

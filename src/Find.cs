@@ -41,7 +41,7 @@ public static class FindInFiles
     {
         var regex = BuildRegex(o);
         var patterns = o.Patterns
-            .Split([';', ',', ' '], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            .Split([';', ',', ' ']).Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
         // Patterns may be split by semicolons, commas or spaces; a blank list means every file.
         if (patterns.Length == 0) patterns = ["*.*"];
 

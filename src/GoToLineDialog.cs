@@ -44,7 +44,7 @@ public sealed class GoToLineDialog : Form
             if (DialogResult != DialogResult.OK) return;
             // Either ':' or ',' separates line from column. For example, "12:5" gives Line 11 and
             // Column 4.
-            var parts = _input.Text.Split(new[] { ':', ',' }, StringSplitOptions.TrimEntries);
+            var parts = _input.Text.Split(new[] { ':', ',' }).Select(p => p.Trim()).ToArray();
             // An invalid or non-positive line cancels the close, keeping the dialog open with the
             // text selected for retyping.
             if (!int.TryParse(parts[0], out var line) || line < 1)

@@ -15,7 +15,7 @@ public sealed class HeaderlessTabControl : TabControl
         {
             // Answered without calling the base, so the rectangle is left as given; design mode
             // keeps the tab strip for editing.
-            m.Result = 1;
+            m.Result = (IntPtr)1;
             return;
         }
         base.WndProc(ref m);

@@ -20,7 +20,7 @@ public sealed class Language
     /// <summary>
     /// Null when the language has no block comment; both markers are set together.
     /// </summary>
-    public (string Open, string Close)? BlockComment { get; init; }
+    public (string Start, string End)? BlockComment { get; init; }
     /// <summary>Extra lexer properties (e.g. fold.compact).</summary>
     public Dictionary<string, string> Properties { get; init; } = [];
     public bool Folding { get; init; } = true;

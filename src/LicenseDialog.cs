@@ -59,7 +59,7 @@ public sealed class LicenseDialog : Form
         _remove = new Button { Text = "Remove licence from this PC", AutoSize = true };
         _buy = new Button { Text = "Buy a licence", AutoSize = true };
 
-        Text = "Licence - " + AppVersion.Name;
+        Text = "Licence - " + ProductInfo.Name;
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MinimizeBox = MaximizeBox = ShowInTaskbar = false;
         StartPosition = FormStartPosition.CenterParent;
@@ -84,7 +84,7 @@ public sealed class LicenseDialog : Form
             AutoSize = true,
             Margin = new Padding(3, 4, 3, 8),
         };
-        lostKey.LinkClicked += (_, _) => Open("https://tools.vendor.example/text-editor/lost-key/");
+        lostKey.LinkClicked += (_, _) => Open(ProductInfo.LostKeyUrl);
 
         var activate = new Button
         {
@@ -107,7 +107,7 @@ public sealed class LicenseDialog : Form
         AcceptButton = activate;
         CancelButton = close;
         activate.Click += (_, _) => ActivateKey();
-        _buy.Click += (_, _) => Open("https://tools.vendor.example/text-editor/buy");
+        _buy.Click += (_, _) => Open(ProductInfo.PurchaseUrl);
         _remove.Click += (_, _) =>
         {
             // Nothing is removed unless the user picks OK; Cancel or closing the box leaves the
@@ -180,7 +180,7 @@ public sealed class LicenseDialog : Form
             // text stays so the user can correct it.
             _key.Clear();
             ShowStatus();
-            MessageBox.Show(this, $"Thank you! {AppVersion.Name} is now licensed to " +
+            MessageBox.Show(this, $"Thank you! {ProductInfo.Name} is now licensed to " +
                 info.LicensedTo + ".", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
             // Setting DialogResult closes the modal dialog with OK once the thank-you box is
             // dismissed.

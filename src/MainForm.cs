@@ -1776,7 +1776,7 @@ VIEW
   Ctrl+,             Preferences
 
 """,
-            BorderStyle = BorderStyle.None,
+            BorderStyle = System.Windows.Forms.BorderStyle.None,
             BackColor = SystemColors.Window,
         };
         dlg.Controls.Add(box);
@@ -1855,9 +1855,9 @@ VIEW
     private ToolStripItem[] LicenseMenuItems() =>
     [
         Item("&Licence...", (_, _) => ShowLicense()),
-        Item("&Buy a Licence", (_, _) => LicenseDialog.Open("https://software.example/editor/buy")),
+        Item("&Buy a Licence", (_, _) => LicenseDialog.Open(ProductInfo.PurchaseUrl)),
         Item("Check for &Updates", (_, _) => _ = CheckForUpdatesAsync(manual: true)),
-        Item("BriviNix &Website", (_, _) => LicenseDialog.Open("https://software.example/editor/")),
+        Item("BriviNix &Website", (_, _) => LicenseDialog.Open(ProductInfo.Website)),
     ];
 
     /// <summary>Hard gate: when false, every save path is blocked. Re-checked all the time, so it
@@ -1901,7 +1901,7 @@ VIEW
             _bannerText.Text = (status.State == LicenseState.TrialExpired
                     ? "Your free trial has ended. Saving is switched off until you enter a licence key - you can still open, copy and print."
                     : status.Summary + ". Saving is switched off until the licence is renewed.");
-            _bannerButtons.Controls.Add(BannerButton("Buy a licence", () => LicenseDialog.Open("https://software.example/editor/buy")));
+            _bannerButtons.Controls.Add(BannerButton("Buy a licence", () => LicenseDialog.Open(ProductInfo.PurchaseUrl)));
             _bannerButtons.Controls.Add(BannerButton("Enter licence key", ShowLicense));
             _banner.Visible = true;
             return;
@@ -1915,7 +1915,7 @@ VIEW
             bool coveredByLicence = !(status.Info?.UpdatesUntil is { } until && u.Released is { } rel && rel > until);
             _bannerText.Text = $"BriviNix {u.Version.ToString(3)} is available." + (coveredByLicence ? "" : " Your licence doesn't include this version - renew it before updating.") +
                 (u.Notes.Length > 0 ? "  " + u.Notes : "");
-            _bannerButtons.Controls.Add(BannerButton("Download", () => LicenseDialog.Open(u.DownloadUrl.Length > 0 ? u.DownloadUrl : "https://software.example/editor/")));
+            _bannerButtons.Controls.Add(BannerButton("Download", () => LicenseDialog.Open(u.DownloadUrl.Length > 0 ? u.DownloadUrl : ProductInfo.Website)));
             // Not now hides the banner only until the next check finds an update, because each
             // check clears this flag.
             _bannerButtons.Controls.Add(BannerButton("Not now", () => { _updateDismissed = true; UpdateLicenseUi(); }));
@@ -1997,7 +1997,7 @@ VIEW
             // The request gives up after 20 seconds. A timeout is reported as
             // TaskCanceledException and handled with the other network errors below.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-            var update = await UpdateChecker.CheckAsync("https://software.example/editor/latest.json", ProductInfo.Version, cts.Token);
+            var update = await UpdateChecker.CheckAsync(ProductInfo.UpdateFeedUrl, ProductInfo.Version, cts.Token);
             // The check time is recorded only after a successful reply. Failed attempts will
             // therefore be retried at the next start.
             _settings.LastUpdateCheck = DateTime.UtcNow;

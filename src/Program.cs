@@ -106,7 +106,7 @@ internal static class Program
                     using var reader = new StreamReader(server, Encoding.UTF8);
                     // Empty and padded entries are dropped; only the first activation line is
                     // used.
-                    var lines = reader.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    var lines = reader.ReadToEnd().Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
 
                     string[] paths = lines.Where(l => !l.StartsWith(ActivatePrefix)).ToArray();
                     string? key = lines.FirstOrDefault(l => l.StartsWith(ActivatePrefix))?[ActivatePrefix.Length..];
