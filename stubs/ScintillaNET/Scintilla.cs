@@ -27,6 +27,7 @@ public class Scintilla : TextBox
     private bool _restoring;
     private bool _typing;
     private bool _coalesce;
+    private bool _hasLoneCr;
     // Where the last typed insertion ended and where the last backspace deleted from; typing
     // continuing there joins the same undo step, as Scintilla does. -1 once anything else happens.
     private int _typedEnd = -1, _backspaceAt = -1;
@@ -35,6 +36,9 @@ public class Scintilla : TextBox
     // The TextBox cannot put its caret before the anchor, so the pair set last is remembered.
     private int _caret, _anchor;
     private bool _userMoved;
+    // What Mono reported after this class last selected, to tell a user's move from Mono's own
+    // miscount of a selection spanning line ends.
+    private int _monoStart, _monoLength;
     private int _holdUpdates;
     private UpdateChange _pendingUpdate;
     private readonly HashSet<Keys> _clearedKeys = new();
@@ -179,12 +183,21 @@ public class Scintilla : TextBox
         {
             bool newStep = !_coalesce && !(_groupDepth > 0 && _groupStarted) || _undo.Count == 0;
             if (newStep) _undo.Add(new List<Change>());
-            _undo[_undo.Count - 1].Add(change);
+            var step = _undo[_undo.Count - 1];
+            var last = step.Count > 0 ? step[step.Count - 1] : null;
+            // Typing and backspacing in a row are kept as one change, so undo replays one edit.
+            if (_coalesce && last != null && change.Old.Length == 0 && last.Pos + last.New.Length == change.Pos)
+                step[step.Count - 1] = new Change(last.Pos, last.Old, last.New + change.New);
+            else if (_coalesce && last != null && change.New.Length == 0 && last.New.Length == 0 && change.Pos + change.Old.Length == last.Pos)
+                step[step.Count - 1] = new Change(change.Pos, change.Old + last.Old, "");
+            else
+                step.Add(change);
             _groupStarted = _groupDepth > 0;
             _redo.Clear();
         }
         if (!_typing) _typedEnd = _backspaceAt = -1;
         _text = now;
+        _hasLoneCr = HasLoneCr(now, 0, now.Length);
         _caret = Math.Min(_caret, now.Length);
         _anchor = Math.Min(_anchor, now.Length);
         _lines.Changed(old, p);
@@ -213,16 +226,18 @@ public class Scintilla : TextBox
         {
             anchor = caret;
         }
-        // Mono's TextBox replaces a selection correctly only within one line: an edit that
-        // touches a line end is made by setting the whole text, keeping the scroll position.
-        bool withinLine = text.IndexOfAny(LineEnds) < 0 && _text.IndexOfAny(LineEnds, start, length) < 0
-            && !(start > 0 && start < _text.Length && _text[start - 1] == '\r' && _text[start] == '\n');
-        int firstLine = withinLine ? 0 : FirstVisibleLine;
+        // Mono's TextBox maps indexes wrongly once a CR stands alone as a line end; then (and for
+        // an edit that would make one) the whole text is set, slow on big files, keeping the
+        // scroll position.
+        bool direct = !_hasLoneCr && !(start > 0 && _text[start - 1] == '\r') && !HasLoneCr(text, 0, text.Length)
+            && !(start + length < _text.Length && _text[start + length] == '\n' && start + length > 0 && _text[start + length - 1] == '\r');
+        int firstLine = direct ? 0 : FirstVisibleLine;
         _holdUpdates++;
         try
         {
-            if (withinLine)
+            if (direct)
             {
+                base.Select(start, 0);
                 base.Select(start, length);
                 base.SelectedText = text;
             }
@@ -231,12 +246,18 @@ public class Scintilla : TextBox
                 base.Text = _text.Substring(0, start) + text + _text.Substring(start + length);
             }
             SetSel(caret, anchor);
-            if (!withinLine) FirstVisibleLine = firstLine;
+            if (!direct) FirstVisibleLine = firstLine;
         }
         finally { Release(); }
     }
 
-    private static readonly char[] LineEnds = { '\r', '\n' };
+    // A CR in [from, to) not followed by an LF inside the range.
+    private static bool HasLoneCr(string s, int from, int to)
+    {
+        for (int i = from; i < to; i++)
+            if (s[i] == '\r' && (i + 1 >= to || s[i + 1] != '\n')) return true;
+        return false;
+    }
 
     public void InsertText(int position, string text) =>
         ReplaceRange(position < 0 ? CurrentPosition : position, 0, text);
@@ -336,6 +357,8 @@ public class Scintilla : TextBox
 
     public void SetSavePoint()
     {
+        // Typing after a save starts a new undo step, so undo can stop at the save point.
+        _typedEnd = _backspaceAt = -1;
         _savedText = _text;
         CheckSavePoint();
     }
@@ -385,6 +408,9 @@ public class Scintilla : TextBox
         _userMoved = false;
         int s = Clamp(base.SelectionStart, 0, _text.Length);
         int e = Clamp(s + base.SelectedText.Length, s, _text.Length);
+        if (s == _monoStart && e - s == _monoLength) return;
+        _monoStart = s;
+        _monoLength = e - s;
         if (Math.Min(_caret, _anchor) != s || Math.Max(_caret, _anchor) != e)
         {
             _anchor = s;
@@ -392,11 +418,21 @@ public class Scintilla : TextBox
         }
     }
 
+    // Mono's Select first moves the selection's end by the previous selection's length, which
+    // goes wrong across line ends; an empty selection first avoids that.
+    private void MonoSelect(int start, int length)
+    {
+        base.Select(start, 0);
+        base.Select(start, length);
+        _monoStart = base.SelectionStart;
+        _monoLength = base.SelectedText.Length;
+    }
+
     private void SetSel(int caret, int anchor)
     {
         caret = Clamp(caret, 0, _text.Length);
         anchor = Clamp(anchor, 0, _text.Length);
-        base.Select(Math.Min(caret, anchor), Math.Abs(caret - anchor));
+        MonoSelect(Math.Min(caret, anchor), Math.Abs(caret - anchor));
         _userMoved = false;
         _caret = caret;
         _anchor = anchor;
@@ -496,12 +532,12 @@ public class Scintilla : TextBox
     private void ScrollBetween(int first, int then)
     {
         int start = SelectionStart, end = SelectionEnd;
-        base.Select(Clamp(first, 0, _text.Length), 0);
+        MonoSelect(Clamp(first, 0, _text.Length), 0);
         ScrollToCaret();
-        base.Select(Clamp(then, 0, _text.Length), 0);
+        MonoSelect(Clamp(then, 0, _text.Length), 0);
         ScrollToCaret();
         int top = FirstVisibleLine, line = LineFromPosition(end);
-        if (line >= top && line < top + LinesOnScreen) base.Select(start, end - start);
+        if (line >= top && line < top + LinesOnScreen) MonoSelect(start, end - start);
     }
 
     protected override void OnKeyUp(KeyEventArgs e)

@@ -19,6 +19,8 @@ internal static class Ui
     {
         // Set before anything reads AppSettings, whose folder is fixed on first use.
         Environment.SetEnvironmentVariable("BRIVINIX_DATA_DIR", DataDir);
+        // The daily update check at start asks this machine, where nothing listens, not the internet.
+        Environment.SetEnvironmentVariable("BRIVINIX_UPDATE_FEED", "http://127.0.0.1:9/latest.json");
         Directory.CreateDirectory(DataDir);
         Control? invoker = null;
         using var ready = new ManualResetEventSlim();
