@@ -1601,7 +1601,7 @@ public sealed class MainForm : Form
         int words = Regex.Matches(text, @"\S+").Count;
         int chars = text.Length;
         int nonSpace = text.Count(c => !char.IsWhiteSpace(c));
-        int lines = selection ? text.Split('\n').Length : ed.Lines.Count;
+        int lines = selection ? ed.LineFromPosition(ed.SelectionEnd) - ed.LineFromPosition(ed.SelectionStart) + 1 : ed.Lines.Count;
         long bytes = TextEncodings.Encode(text, tab.Encoding).Length;
         MessageBox.Show(this, $"{(selection ? "Selection" : "Document")} statistics\n\n" +
             $"Lines:\t\t{lines:N0}\nWords:\t\t{words:N0}\nCharacters:\t{chars:N0}\nNon-whitespace:\t{nonSpace:N0}\n" +
@@ -1669,6 +1669,7 @@ public sealed class MainForm : Form
         _settings.TrimOnSave = s.TrimOnSave;
         _settings.FinalNewlineOnSave = s.FinalNewlineOnSave;
         _settings.AutoReload = s.AutoReload;
+        _settings.CheckForUpdates = s.CheckForUpdates;
         ApplySettingsToAll();
     }
 

@@ -446,7 +446,11 @@ public class Scintilla : TextBox
         SetSel(caret, anchor);
     }
 
-    public void AddSelection(int caret, int anchor) => Selections.Count++;
+    public void AddSelection(int caret, int anchor)
+    {
+        Selections.Count++;
+        RaiseUpdateUI(UpdateChange.Selection);
+    }
 
     public void GotoPosition(int position)
     {
