@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Drawing.Printing;
-using System.Reflection;
 
 namespace BriviNix.Tests;
 
@@ -159,13 +158,11 @@ public class CloseWatchPrintTests
 
     private static string?[] Paths(MainForm form) => Ui.Tabs(form).Select(t => t.FilePath).ToArray();
 
-    // A right click on the first tab shows the tab menu. Mono lists every ToolStrip, the shown
-    // ContextMenuStrip too, only in ToolStripManager's private list.
+    // A right click on the first tab shows the tab menu.
     private static void TabMenu(MainForm form, string item)
     {
         Ui.Call(Ui.Find<TabStrip>(form), "OnMouseDown", new MouseEventArgs(MouseButtons.Right, 1, 10, 5, 0));
-        var strips = (List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!;
-        var menu = strips.Select(w => w.Target).OfType<ContextMenuStrip>().Last(m => m.Visible);
+        var menu = Ui.ShownMenu();
         menu.Items.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick();
         menu.Close();
     }

@@ -128,6 +128,14 @@ internal static class Ui
 
     public static void Click(Form form, params string[] path) => Run(() => Menu(form, path).PerformClick());
 
+    /// <summary>
+    /// The context menu on show. It is not a form: only Mono's ToolStripManager keeps a list of
+    /// every strip it made.
+    /// </summary>
+    public static ContextMenuStrip ShownMenu() => Run(() =>
+        ((List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!)
+        .Select(w => w.Target).OfType<ContextMenuStrip>().Last(m => m.Visible));
+
     public static EditorTab Current(MainForm form) => Run(() => (EditorTab)Find<HeaderlessTabControl>(form).SelectedTab!);
 
     public static List<EditorTab> Tabs(MainForm form) => Run(() => Find<HeaderlessTabControl>(form).TabPages.Cast<EditorTab>().ToList());

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json;
 
 namespace BriviNix.Tests;
@@ -38,7 +37,7 @@ public class ViewTests
             ListMouse(list, MouseButtons.Right, 0);
             Ui.Run(() =>
             {
-                var menu = ShownMenu();
+                var menu = Ui.ShownMenu();
                 menu.Items.Cast<ToolStripItem>().First(i => i.Text == "Close").PerformClick();
                 menu.Close();
             });
@@ -202,11 +201,6 @@ public class ViewTests
         var r = list.GetItemRectangle(row);
         Ui.Call(list, "OnMouseDown", new MouseEventArgs(button, 1, r.X + 5, r.Y + r.Height / 2, 0));
     });
-
-    // The open context menu is not a form; Mono's ToolStripManager keeps every strip it made.
-    private static ContextMenuStrip ShownMenu() =>
-        ((List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!)
-        .Select(w => w.Target).OfType<ContextMenuStrip>().Last(m => m.Visible);
 
     // Where tab i starts, laid out as TabStrip does: pad, caption, close box, pad.
     private static int Left(TabStrip strip, int i) => Ui.Run(() => strip.Parent!.Controls.OfType<HeaderlessTabControl>().Single()
