@@ -60,9 +60,8 @@ public class CloseWatchPrintTests
     public void AutoReloadReloadsOnlyUnmodifiedFilesWithoutAsking()
     {
         string a = Ui.TempFile("a.txt", "one"), b = Ui.TempFile("b.txt", "one");
-        var settings = Path.Combine(Ui.DataDir, "settings.json");
-        File.WriteAllText(settings, "{\"AutoReload\": true}");
-        var form = Ui.Run(() => { var f = new MainForm(new[] { a, b }); f.Show(); Application.DoEvents(); return f; });
+        File.WriteAllText(Ui.SettingsFile, "{\"AutoReload\": true}");
+        var form = Ui.Show(a, b);
         try
         {
             Ui.Type(Ui.Tabs(form)[1], "x");
@@ -75,7 +74,7 @@ public class CloseWatchPrintTests
             // The change answered No is not asked about again.
             Assert.Empty(Ui.Answering(() => Activate(form)));
         }
-        finally { Ui.Dispose(form); File.Delete(settings); }
+        finally { Ui.Dispose(form); File.Delete(Ui.SettingsFile); }
     }
 
     [Fact]

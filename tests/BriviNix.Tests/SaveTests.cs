@@ -4,17 +4,12 @@ namespace BriviNix.Tests;
 
 public class SaveTests
 {
-    private static readonly string SettingsFile = Path.Combine(Ui.DataDir, "settings.json");
-
     // Ui.Open deletes settings.json; these tests need theirs in place when the form loads it.
-    private static MainForm OpenWith(string settings, params string[] paths) => Ui.Run(() =>
+    private static MainForm OpenWith(string settings, params string[] paths)
     {
-        File.WriteAllText(SettingsFile, settings);
-        var form = new MainForm(paths);
-        form.Show();
-        Application.DoEvents();
-        return form;
-    });
+        File.WriteAllText(Ui.SettingsFile, settings);
+        return Ui.Show(paths);
+    }
 
     private static void Select(MainForm form, string path) =>
         Ui.Run(() => Ui.Find<HeaderlessTabControl>(form).SelectedTab = Ui.Tabs(form).First(t => t.FilePath == path));
@@ -58,7 +53,7 @@ public class SaveTests
         finally
         {
             Ui.Dispose(form);
-            File.Delete(SettingsFile);
+            File.Delete(Ui.SettingsFile);
         }
     }
 
@@ -149,7 +144,7 @@ public class SaveTests
         finally
         {
             Ui.Dispose(form);
-            File.Delete(SettingsFile);
+            File.Delete(Ui.SettingsFile);
         }
     }
 

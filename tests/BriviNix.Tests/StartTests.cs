@@ -6,16 +6,12 @@ namespace BriviNix.Tests;
 
 public class StartTests
 {
-    private static readonly string Settings = Path.Combine(Ui.DataDir, "settings.json");
 
     private static List<string> Names(MainForm form) => Ui.Run(() => Ui.Tabs(form).Select(t => t.DisplayName).ToList());
 
     private static string Title(MainForm form) => Ui.Run(() => form.Text);
 
-    // Open without Ui.Open, which would delete the settings file being tested.
-    private static MainForm Start() => Ui.Run(() => { var f = new MainForm([]); f.Show(); Application.DoEvents(); return f; });
-
-    private static JsonElement Saved(string name) => JsonDocument.Parse(File.ReadAllText(Settings)).RootElement.GetProperty(name);
+    private static JsonElement Saved(string name) => JsonDocument.Parse(File.ReadAllText(Ui.SettingsFile)).RootElement.GetProperty(name);
 
     private static List<string> Drop(MainForm form, params string[] files) => Ui.Answering(() => Ui.Call(form, "OnDragDrop",
         new DragEventArgs(new DataObject(DataFormats.FileDrop, files), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy)));
@@ -73,27 +69,27 @@ public class StartTests
             Assert.Equal(paths, Saved("Session").EnumerateArray().Select(f => f.GetProperty("Path").GetString()));
             Assert.Equal(1, Saved("SessionActiveIndex").GetInt32());
 
-            form = Start();
+            form = Ui.Show();
             Assert.Equal(paths, Ui.Run(() => Ui.Tabs(form).Select(t => t.FilePath)));
             Assert.Equal(paths[1] + " - BriviNix", Title(form));
             Assert.Contains("Ln 1, Col 8", Ui.StatusText(form));
             Assert.Contains(TextEncodings.Ansi.Name, Ui.StatusText(form));
         }
-        finally { Ui.Dispose(form); File.Delete(Settings); }
+        finally { Ui.Dispose(form); File.Delete(Ui.SettingsFile); }
     }
 
     [Fact]
     public void SettingsFromBeforeVersionTwoAreUpgradedAndWrittenBack()
     {
-        File.WriteAllText(Settings, """{ "FontName": "Consolas", "FontSize": 11 }""");
-        var form = Start();
+        File.WriteAllText(Ui.SettingsFile, """{ "FontName": "Consolas", "FontSize": 11 }""");
+        var form = Ui.Show();
         try
         {
             Ui.Answering(() => form.Close(), Ui.Click("No"));
             Assert.Equal(2, Saved("SettingsVersion").GetInt32());
             Assert.Equal(AppSettings.PreferredFont, Saved("FontName").GetString());
         }
-        finally { Ui.Dispose(form); File.Delete(Settings); }
+        finally { Ui.Dispose(form); File.Delete(Ui.SettingsFile); }
     }
 
     [Fact]

@@ -136,7 +136,7 @@ public class ToolsTests
         var form = Ui.Open(Ui.TempFile("a.txt", "a"), Ui.TempFile("b.txt", "b"));
         try
         {
-            var settings = Path.Combine(Ui.DataDir, "settings.json");
+            var settings = Ui.SettingsFile;
             var offered = new List<string>();
             void Prefs(Action<AppSettings> change, string button) => Assert.Single(Ui.Answering(
                 () => Ui.Menu(form, "Tools", "Preferences...").PerformClick(), dialog =>

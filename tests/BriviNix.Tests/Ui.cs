@@ -57,10 +57,18 @@ internal static class Ui
 
     public static void Run(Action work) => Run(() => { work(); return 0; });
 
+    public static readonly string SettingsFile = Path.Combine(DataDir, "settings.json");
+
     /// <summary>A new main window with a clean settings file, shown and laid out.</summary>
-    public static MainForm Open(params string[] files) => Run(() =>
+    public static MainForm Open(params string[] files)
     {
-        File.Delete(Path.Combine(DataDir, "settings.json"));
+        File.Delete(SettingsFile);
+        return Show(files);
+    }
+
+    /// <summary>A new main window that loads the settings file as it is, shown and laid out.</summary>
+    public static MainForm Show(params string[] files) => Run(() =>
+    {
         var form = new MainForm(files);
         form.Show();
         Application.DoEvents();

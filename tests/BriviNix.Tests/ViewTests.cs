@@ -188,7 +188,7 @@ public class ViewTests
     }
 
     private static JsonElement Setting(string name) =>
-        JsonDocument.Parse(File.ReadAllText(Path.Combine(Ui.DataDir, "settings.json"))).RootElement.GetProperty(name);
+        JsonDocument.Parse(File.ReadAllText(Ui.SettingsFile)).RootElement.GetProperty(name);
 
     private static string?[] Paths(MainForm form) => Ui.Tabs(form).Select(t => t.FilePath).ToArray();
 
