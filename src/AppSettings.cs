@@ -264,8 +264,9 @@ public class AppSettings
         {
             // Corrupt or unreadable settings → fall back to defaults silently.
         }
-        // Reached both when the file is missing and when reading or parsing failed.
-        return new AppSettings();
+        // Reached both when the file is missing and when reading or parsing failed. Fresh defaults
+        // are stamped current, so Upgrade never rewrites a font chosen on them.
+        return new AppSettings { SettingsVersion = CurrentVersion };
     }
 
     public void Save()

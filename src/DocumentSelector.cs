@@ -149,6 +149,8 @@ public sealed class DocumentSelector : UserControl
         var top = _list.TopIndex;
         _list.BeginUpdate();
         _list.Items.Clear();
+        // The rows now hold other documents, so the next move over any row renews the tooltip.
+        _hoverIndex = -1;
         foreach (var t in shown)
         {
             _list.Items.Add(t);

@@ -59,11 +59,11 @@ public sealed class FindResultsPanel : UserControl
     /// <summary>Runs the search and fills the list.</summary>
     public async Task RunAsync(FindInFilesOptions o, FileEncoding fallback)
     {
-        // Stops any earlier search first; its callbacks write into its own pending list, so they
-        // never mix with this run's results.
+        // Stops any earlier search first; its callbacks write into its own pending list, and once
+        // _cts is replaced its flushes and summary leave the panel to this run.
         Cancel();
-        _cts = new CancellationTokenSource();
-        var ct = _cts.Token;
+        var cts = _cts = new CancellationTokenSource();
+        var ct = cts.Token;
         _root = o.Folder;
         _items.Clear();
         _list.VirtualListSize = 0;
@@ -88,6 +88,7 @@ public sealed class FindResultsPanel : UserControl
         // set.
         timer.Stop();
         timer.Dispose();
+        if (_cts != cts) return;
         Flush();
         _stop.Visible = false;
         _title.Text = $"“{o.Text}”: {_items.Count:N0} matches in {matchedFiles:N0} files ({files:N0} searched){suffix}";
@@ -99,6 +100,7 @@ public sealed class FindResultsPanel : UserControl
         // from the search callback, so it is drained under the same lock.
         void Flush()
         {
+            if (_cts != cts) return;
             lock (pending)
                 if (pending.Count > 0) { _items.AddRange(pending); pending.Clear(); _list.VirtualListSize = _items.Count; }
             _title.Text = $"Searching for “{o.Text}” ... {_items.Count:N0} matches in {matchedFiles:N0} of {files:N0} files";

@@ -1152,7 +1152,7 @@ public sealed class MainForm : Form
         if (tab?.FilePath == null) return;
         // The /select switch opens the folder with the file highlighted. The path is quoted so
         // that spaces do not split it.
-        Process.Start("explorer.exe", $"/select,\"{tab.FilePath}\"");
+        Process.Start("explorer.exe", $"/select,\"{tab.FilePath}\"")?.Dispose();
     }
 
     /// <summary>Called when the window regains focus: react to documents changed on disk.</summary>

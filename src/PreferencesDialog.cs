@@ -37,9 +37,11 @@ public sealed class PreferencesDialog : Form
         var fonts = new Button { Text = "Choose font...", AutoSize = true };
         fonts.Click += (_, _) =>
         {
+            // The dialog does not dispose the font it is given.
+            using var font = new Font(Result.FontName, Result.FontSize);
             using var dialog = new FontDialog
             {
-                Font = new Font(Result.FontName, Result.FontSize),
+                Font = font,
                 FixedPitchOnly = false,
                 ShowEffects = false,
                 AllowVerticalFonts = false

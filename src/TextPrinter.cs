@@ -72,7 +72,8 @@ public sealed class TextPrinter : PrintDocument
         float textWidth = b.Width - lineNumberWidth;
 
         // Lines are wrapped by hand, so the format itself must not wrap.
-        StringFormat fmt = new(StringFormat.GenericTypographic)
+        using var typographic = StringFormat.GenericTypographic;
+        using StringFormat fmt = new(typographic)
         {
             FormatFlags = StringFormatFlags.MeasureTrailingSpaces | StringFormatFlags.NoWrap
         };

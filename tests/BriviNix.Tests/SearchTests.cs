@@ -156,6 +156,22 @@ public class SearchTests
             Assert.Equal(path, tab.FilePath);
             Assert.Equal("8:needle", Sel(tab));
             Assert.Contains("Ln 2,", Ui.StatusText(form));
+
+            // A new search stops the running one, whose matches and title must not reach the new run.
+            var many = Path.Combine(dir, "many");
+            Directory.CreateDirectory(many);
+            for (int i = 0; i < 300; i++) File.WriteAllText(Path.Combine(many, $"{i}.txt"), "needle\n");
+            var other = Path.GetDirectoryName(Ui.TempFile("c.txt", "say\n"))!;
+            var final = Ui.Run(() =>
+            {
+                var first = panel.RunAsync(new FindInFilesOptions { Text = "needle", Folder = many }, TextEncodings.Ansi);
+                // Blocks the UI thread so the first run holds matches that no tick has shown yet.
+                Thread.Sleep(100);
+                var second = panel.RunAsync(new FindInFilesOptions { Text = "say", Folder = other }, TextEncodings.Ansi);
+                while (!first.IsCompleted || !second.IsCompleted) Application.DoEvents();
+                return (Ui.Find<Label>(panel).Text, list.VirtualListSize);
+            });
+            Assert.Equal(("“say”: 1 matches in 1 files (1 searched)", 1), final);
         }
         finally { Ui.Dispose(form); }
     }
