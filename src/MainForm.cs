@@ -357,7 +357,7 @@ public sealed class MainForm : Form
             Item("Toggle &Bookmark", (_, _) => Current?.ToggleBookmark(Current.Editor.CurrentLine), Keys.Control | Keys.F2),
             Item("Next Bookmar&k", (_, _) => Current?.GotoNextBookmark(true), Keys.F2),
             Item("Previous Bookm&ark", (_, _) => Current?.GotoNextBookmark(false), Keys.Shift | Keys.F2),
-            Item("&Clear Bookmarks", (_, _) => Current?.Editor.MarkerDeleteAll(2), Keys.Control | Keys.Shift | Keys.F2));
+            Item("&Clear Bookmarks", (_, _) => Current?.Editor.MarkerDeleteAll(EditorTab.BookmarkMarker), Keys.Control | Keys.Shift | Keys.F2));
 
         _toolbarItem = Item("Tool&bar", (_, _) => { _toolbar.Visible = !_toolbar.Visible; _toolbarItem.Checked = _toolbar.Visible; });
         _toolbarItem.Checked = _settings.ShowToolbar;

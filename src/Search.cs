@@ -17,7 +17,7 @@ public static class Search
     /// Caps the highlight loop, so a search that matches everywhere still returns quickly.
     /// </summary>
     private const int MaxHighlights = 20000;
-    private const int IndicatorFindAll = 8;
+    private const int IndicatorFindAll = EditorTab.FindIndicator;
 
     // Searches the target range from start to end and returns the match
     // position, or -1 when there is none.
