@@ -641,8 +641,8 @@ public sealed class MainForm : Form
         _eolButton.DropDownItems.Add(Item("Classic Mac (CR)", (_, _) => ConvertEol(LineEnding.CR)));
         _eolButton.DropDownOpening += (_, _) => CheckEolItems(_eolButton.DropDownItems);
 
-        ToolStripStatusLabel Sep5() => new() { BorderSides = ToolStripStatusLabelBorderSides.Left, BorderStyle = Border3DStyle.Etched, AutoSize = false, Width = 4 };
-        _status.Items.AddRange(new ToolStripItem[] { _msgLabel, _licenseLabel, _posLabel, _selLabel, Sep5(), _langButton, Sep5(), _encButton, Sep5(), _eolButton, Sep5(), _insLabel, Sep5(), _zoomLabel });
+        ToolStripStatusLabel StatusSep() => new() { BorderSides = ToolStripStatusLabelBorderSides.Left, BorderStyle = Border3DStyle.Etched, AutoSize = false, Width = 4 };
+        _status.Items.AddRange(new ToolStripItem[] { _msgLabel, _licenseLabel, _posLabel, _selLabel, StatusSep(), _langButton, StatusSep(), _encButton, StatusSep(), _eolButton, StatusSep(), _insLabel, StatusSep(), _zoomLabel });
         _status.ShowItemToolTips = true;
     }
 
@@ -1699,10 +1699,10 @@ public sealed class MainForm : Form
                     // 0.1 used the same location - replace it rather than leaving two commands.
                     Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(LegacyExplorerKey, throwOnMissingSubKey: false);
                     string exe = Environment.ProcessPath!;
-                    using var key2 = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(ExplorerKey)!;
-                    key2.SetValue("", "Edit with BriviNix");
-                    key2.SetValue("Icon", $"\"{exe}\",0");
-                    using var cmd = key2.CreateSubKey("command")!;
+                    using var menuKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(ExplorerKey)!;
+                    menuKey.SetValue("", "Edit with BriviNix");
+                    menuKey.SetValue("Icon", $"\"{exe}\",0");
+                    using var cmd = menuKey.CreateSubKey("command")!;
                     // %1 is replaced by Explorer with the clicked file's path. It is quoted to
                     // keep paths with spaces intact.
                     cmd.SetValue("", $"\"{exe}\" \"%1\"");
