@@ -375,9 +375,8 @@ public sealed class EditorTab : TabPage
         // newline is not doubled; an empty document stays empty.
         if (_settings.FinalNewlineOnSave && Editor.TextLength > 0)
         {
-            var eol = EolString;
             var last = Editor.Lines[Editor.Lines.Count - 1];
-            if (last.Length > 0) Editor.AppendText(eol);
+            if (last.Length > 0) Editor.AppendText(EolString);
         }
 
         byte[] bytes = TextEncodings.Encode(Editor.Text, Encoding);
@@ -530,8 +529,7 @@ public sealed class EditorTab : TabPage
     public void CenterCaret()
     {
         int line = Editor.CurrentLine;
-        int firstVisible = Math.Max(0, Editor.Lines[line].DisplayIndex - Editor.LinesOnScreen / 2);
-        Editor.FirstVisibleLine = firstVisible;
+        Editor.FirstVisibleLine = Math.Max(0, Editor.Lines[line].DisplayIndex - Editor.LinesOnScreen / 2);
     }
 
     private void OnCharAdded(object? sender, CharAddedEventArgs e)
@@ -553,7 +551,7 @@ public sealed class EditorTab : TabPage
     }
 
     private static bool IsBrace(int c) =>
-        c is (int)'(' or (int)')' or (int)'<' or (int)'>' or (int)'[' or (int)']' or (int)'{' or (int)'}';
+        c is '(' or ')' or '<' or '>' or '[' or ']' or '{' or '}';
 
     private void OnMarginClick(object? sender, MarginClickEventArgs e)
     {

@@ -373,8 +373,7 @@ public sealed class MainForm : Form
         _languageMenu = Menu("&Syntax Highlighting");
         foreach (var lang in Languages.All)
         {
-            var l = lang;
-            _languageMenu.DropDownItems.Add(Item(l.Name, (_, _) => Current?.ApplyLanguage(l)));
+            _languageMenu.DropDownItems.Add(Item(lang.Name, (_, _) => Current?.ApplyLanguage(lang)));
         }
 
         var view = Menu("&View",
@@ -441,8 +440,7 @@ public sealed class MainForm : Form
     {
         foreach (var enc in TextEncodings.Common)
         {
-            var e = enc;
-            menu.DropDownItems.Add(Item(e.Name, (_, _) => action(e)));
+            menu.DropDownItems.Add(Item(enc.Name, (_, _) => action(enc)));
         }
         var other = Menu("Other");
         foreach (var group in TextEncodings.Other.GroupBy(x => x.Group))
@@ -450,8 +448,7 @@ public sealed class MainForm : Form
             var groupMenu = Menu(group.Key);
             foreach (var enc in group)
             {
-                var e = enc;
-                groupMenu.DropDownItems.Add(Item(e.Name, (_, _) => action(e)));
+                groupMenu.DropDownItems.Add(Item(enc.Name, (_, _) => action(enc)));
             }
             other.DropDownItems.Add(groupMenu);
         }
@@ -472,11 +469,10 @@ public sealed class MainForm : Form
         int n = 1;
         foreach (var path in _settings.RecentFiles)
         {
-            var p = path;
             // Only the first nine entries get an access key from 1 to 9. Ampersands in paths are
             // doubled so they are displayed instead of becoming access keys.
-            string label = (n <= 9 ? "&" + n + "  " : "    ") + p.Replace("&", "&&");
-            _recentMenu.DropDownItems.Add(Item(label, (_, _) => OpenFile(p)));
+            string label = (n <= 9 ? "&" + n + "  " : "    ") + path.Replace("&", "&&");
+            _recentMenu.DropDownItems.Add(Item(label, (_, _) => OpenFile(path)));
             n++;
         }
         if (_settings.RecentFiles.Count == 0)
@@ -499,13 +495,12 @@ public sealed class MainForm : Form
         int n = 1;
         foreach (var tab in AllTabs)
         {
-            var t = tab;
-            var item = Item((n <= 9 ? "&" + n + "  " : "    ") + (t.FilePath ?? t.DisplayName).Replace("&", "&&") + (t.IsModified ? " •" : ""),
-                (_, _) => _tabs.SelectedTab = t);
+            var item = Item((n <= 9 ? "&" + n + "  " : "    ") + (tab.FilePath ?? tab.DisplayName).Replace("&", "&&") + (tab.IsModified ? " •" : ""),
+                (_, _) => _tabs.SelectedTab = tab);
             // Alt+1 to Alt+9 are handled in ProcessCmdKey, so here they are only shown as display
             // text.
             if (n <= 9) item.ShortcutKeyDisplayString = "Alt+" + n;
-            item.Checked = t == Current;
+            item.Checked = tab == Current;
             _windowMenu.DropDownItems.Add(item);
             n++;
         }
@@ -588,8 +583,7 @@ public sealed class MainForm : Form
     {
         foreach (var lang in Languages.All)
         {
-            var l = lang;
-            _langButton.DropDownItems.Add(Item(l.Name, (_, _) => Current?.ApplyLanguage(l)));
+            _langButton.DropDownItems.Add(Item(lang.Name, (_, _) => Current?.ApplyLanguage(lang)));
         }
         _langButton.DropDownOpening += (_, _) =>
         {
@@ -601,15 +595,13 @@ public sealed class MainForm : Form
         _encButton.DropDownItems.Add(new ToolStripLabel("Save with encoding:") { ForeColor = SystemColors.GrayText });
         foreach (var enc in TextEncodings.Common)
         {
-            var e = enc;
-            _encButton.DropDownItems.Add(Item(e.Name, (_, _) => SaveWithEncoding(e)));
+            _encButton.DropDownItems.Add(Item(enc.Name, (_, _) => SaveWithEncoding(enc)));
         }
         var otherSave = Menu("Other");
         var otherReopen = Menu("Reopen with Encoding");
         foreach (var enc in TextEncodings.Common)
         {
-            var e = enc;
-            otherReopen.DropDownItems.Add(Item(e.Name, (_, _) => ReopenWithEncoding(e)));
+            otherReopen.DropDownItems.Add(Item(enc.Name, (_, _) => ReopenWithEncoding(enc)));
         }
         otherReopen.DropDownItems.Add(Sep());
         foreach (var group in TextEncodings.Other.GroupBy(x => x.Group))
@@ -618,9 +610,8 @@ public sealed class MainForm : Form
             var gr = Menu(group.Key);
             foreach (var enc in group)
             {
-                var e = enc;
-                gs.DropDownItems.Add(Item(e.Name, (_, _) => SaveWithEncoding(e)));
-                gr.DropDownItems.Add(Item(e.Name, (_, _) => ReopenWithEncoding(e)));
+                gs.DropDownItems.Add(Item(enc.Name, (_, _) => SaveWithEncoding(enc)));
+                gr.DropDownItems.Add(Item(enc.Name, (_, _) => ReopenWithEncoding(enc)));
             }
             otherSave.DropDownItems.Add(gs);
             otherReopen.DropDownItems.Add(gr);
