@@ -101,7 +101,15 @@ public class Scintilla : TextBox
     public HolderCollection<Marker> Markers { get; } = new();
     public HolderCollection<Indicator> Indicators { get; } = new();
 
-    public void UsePopup(bool enablePopup) { }
+    // Scintilla's own editing menu, through this class's commands: Mono's TextBox menu would act on
+    // Mono's undo history and clipboard handling instead.
+    public void UsePopup(bool enablePopup) => ContextMenu = enablePopup ? new ContextMenu(new[]
+    {
+        new MenuItem("Undo", (_, _) => Undo()), new MenuItem("Redo", (_, _) => Redo()), new MenuItem("-"),
+        new MenuItem("Cut", (_, _) => Cut()), new MenuItem("Copy", (_, _) => Copy()),
+        new MenuItem("Paste", (_, _) => Paste()), new MenuItem("Delete", (_, _) => Clear()), new MenuItem("-"),
+        new MenuItem("Select All", (_, _) => SelectAll()),
+    }) : null;
     public void IndicatorFillRange(int position, int length) { }
     public void IndicatorClearRange(int position, int length) { }
     public void SetKeywords(int set, string keywords) { }
